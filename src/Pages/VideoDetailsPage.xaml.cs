@@ -525,6 +525,8 @@ namespace SmartTube.Windows.Pages
         private async void Mute_Click(object sender, RoutedEventArgs e)
         {
             bool willUnmute = _isMuted;
+            _isMuted = !willUnmute;
+            MuteButton.Content = _isMuted ? "🔇" : "🔊";
             await ExecutePlayerScriptAsync(willUnmute ? "window.smartTube?.unmute()" : "window.smartTube?.mute()");
             ShowFeedback(willUnmute ? "🔊  Unmuted" : "🔇  Muted");
         }
