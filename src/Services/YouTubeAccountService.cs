@@ -79,8 +79,10 @@ public sealed class YouTubeAccountService
 
     /// <summary>The channel's latest uploads, newest first as the uploads playlist lists them.</summary>
     public async Task<IReadOnlyList<Video>> GetChannelVideosAsync(YouTubeChannel channel, int maxResults)
+        => await GetChannelVideosAsync(channel, maxResults, await GetAccessTokenAsync());
+
+    private static async Task<IReadOnlyList<Video>> GetChannelVideosAsync(YouTubeChannel channel, int maxResults, string token)
     {
-        var token = await GetAccessTokenAsync();
         using var doc = await YouTubeService.GetAsync(
             $"playlistItems?part=contentDetails&playlistId={Uri.EscapeDataString(channel.UploadsPlaylistId)}&maxResults={maxResults}", null, token);
         var ids = doc.RootElement.GetProperty("items").EnumerateArray()
@@ -92,7 +94,9 @@ public sealed class YouTubeAccountService
     /// <summary>The uploads of the first maxChannels channels merged newest first, at most maxVideos.</summary>
     public async Task<IReadOnlyList<Video>> GetSubscriptionsFeedAsync(IReadOnlyList<YouTubeChannel> channels, int maxVideos, int maxChannels)
     {
-        var uploads = await Task.WhenAll(channels.Take(maxChannels).Select(c => GetChannelVideosAsync(c, maxVideos)));
+        // One token serves every channel's calls.
+        var token = await GetAccessTokenAsync();
+        var uploads = await Task.WhenAll(channels.Take(maxChannels).Select(c => GetChannelVideosAsync(c, maxVideos, token)));
         return uploads.SelectMany(videos => videos)
             .OrderByDescending(v => v.Published)
             .Take(maxVideos)
