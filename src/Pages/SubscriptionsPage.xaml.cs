@@ -27,8 +27,6 @@ public partial class SubscriptionsPage : Page
     private bool _updating;
     private List<YouTubeChannel> _channels = [];
     private YouTubeChannel? _channel;
-    /// <summary>The selected channel's uploads; every card opens with this list as its playlist.</summary>
-    private IReadOnlyList<Video> _videos = Array.Empty<Video>();
 
     public SubscriptionsPage(YouTubeAccountService accountService, SettingsService settings, Action<Video, IReadOnlyList<Video>> openVideo)
     {
@@ -164,7 +162,6 @@ public partial class SubscriptionsPage : Page
         ChannelActions.Visibility = channel == null ? Visibility.Collapsed : Visibility.Visible;
         if (channel == null)
         {
-            _videos = Array.Empty<Video>();
             VideosPanel.Children.Clear();
             ChannelStatusText.Text = string.Empty;
             return;
@@ -197,7 +194,6 @@ public partial class SubscriptionsPage : Page
                 return;
             }
 
-            _videos = videos;
             foreach (var video in videos)
             {
                 var card = new VideoCard();
@@ -289,8 +285,9 @@ public partial class SubscriptionsPage : Page
             return;
         }
 
-        _settings.MarkSubscriptionVideosSeen(_videos.Select(v => v.Id));
-        foreach (var card in VideosPanel.Children.OfType<VideoCard>())
+        var cards = VideosPanel.Children.OfType<VideoCard>().ToList();
+        _settings.MarkSubscriptionVideosSeen(cards.Select(card => card.Video!.Id));
+        foreach (var card in cards)
         {
             card.SetNewBadge(false);
         }
