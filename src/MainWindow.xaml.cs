@@ -38,7 +38,9 @@ public partial class MainWindow : Window
         NavigationColumn.Width = new GridLength(0);
 
         // Style and resize mode are changed before maximizing so the maximized window covers the
-        // whole screen without borders.
+        // whole screen without borders. A window that is already maximized is restored first, since
+        // maximizing it again would change nothing and leave the taskbar showing.
+        WindowState = WindowState.Normal;
         WindowStyle = WindowStyle.None;
         ResizeMode = ResizeMode.NoResize;
         WindowState = WindowState.Maximized;

@@ -392,6 +392,12 @@ namespace SmartTube.Windows.Pages
             SaveCurrentProgress();
             _playlistIndex = nextIndex;
             _video = _playlist[_playlistIndex];
+            // A new item that cannot play stops the old video, which would otherwise keep playing
+            // hidden.
+            if (!CanPlayVideo())
+            {
+                StopPlayer();
+            }
             PopulateVideo();
             ResetPlayerUi();
 
@@ -678,6 +684,8 @@ namespace SmartTube.Windows.Pages
                     if (state == 0)
                     {
                         _libraryService.ClearProgress(_video.Id);
+                        // The last position is dropped too, so a later SaveCurrentProgress does not store it again.
+                        _lastKnownPosition = 0;
                         if (_settingsService.AutoAdvance && _playlistIndex >= 0 && _playlistIndex < _playlist.Count - 1)
                         {
                             // Queued so the player is replaced after this message handler returns.
