@@ -9,7 +9,7 @@ using System.Windows.Controls;
 
 namespace SmartTube.Windows.Pages;
 
-/// <summary>Saved favourites as a video grid (content only — no search/settings).</summary>
+/// <summary>Saved favourites as a video grid.</summary>
 public partial class FavoritesPage : Page
 {
     private readonly LibraryService _library;

@@ -11,7 +11,7 @@ using System.Windows.Controls;
 
 namespace SmartTube.Windows.Pages;
 
-/// <summary>Home feed of YouTube recommendations as a video grid (content only).</summary>
+/// <summary>Home feed of YouTube recommendations as a video grid.</summary>
 public partial class HomePage : Page
 {
     private readonly IYouTubeService _youTubeService;
@@ -153,7 +153,7 @@ public partial class HomePage : Page
         PopulateSection(FavoritesSection, FavoritesPanel, favourites, favs, showProgress: true);
     }
 
-    private void PopulateSection(FrameworkElement section, System.Windows.Controls.Panel panel, IReadOnlyList<Video> items, IReadOnlyList<Video> playlist, bool showProgress)
+    private void PopulateSection(FrameworkElement section, Panel panel, IReadOnlyList<Video> items, IReadOnlyList<Video> playlist, bool showProgress)
     {
         panel.Children.Clear();
         // An empty section is collapsed so its heading does not appear.
@@ -165,7 +165,7 @@ public partial class HomePage : Page
     }
 
     /// <summary>Adds video cards to a panel, optionally with watch progress.</summary>
-    private void AddCards(System.Windows.Controls.Panel panel, IEnumerable<Video> items, IReadOnlyList<Video> playlist, bool showProgress)
+    private void AddCards(Panel panel, IEnumerable<Video> items, IReadOnlyList<Video> playlist, bool showProgress)
     {
         foreach (var video in items)
         {

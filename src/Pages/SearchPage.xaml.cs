@@ -11,7 +11,7 @@ using System.Windows.Input;
 
 namespace SmartTube.Windows.Pages;
 
-/// <summary>YouTube search as a video grid (content only).</summary>
+/// <summary>YouTube search as a video grid.</summary>
 public partial class SearchPage : Page
 {
     private readonly IYouTubeService _youTubeService;

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -17,7 +18,7 @@ using SmartTube.Windows.Services;
 
 namespace SmartTube.Windows.Pages
 {
-    public partial class VideoDetailsPage : System.Windows.Controls.Page
+    public partial class VideoDetailsPage : Page
     {
         /// <summary>
         /// The video shown now; it changes when the user steps through the playlist, so every
@@ -83,7 +84,7 @@ namespace SmartTube.Windows.Pages
             double[] speeds = { 0.25, 0.5, 0.75, 1.0, 1.25, 1.5, 1.75, 2.0 };
             foreach (double speed in speeds)
             {
-                SpeedComboBox.Items.Add(new System.Windows.Controls.ComboBoxItem
+                SpeedComboBox.Items.Add(new ComboBoxItem
                 {
                     Content = speed.ToString("0.##") + "×",
                     Tag = speed
@@ -92,11 +93,11 @@ namespace SmartTube.Windows.Pages
             // Selects the speed matching the saved default, compared with a tolerance of 0.001
             // since these are doubles; a default not in the list falls back to index 3, which is
             // 1.0×.
-            SpeedComboBox.SelectedItem = SpeedComboBox.Items.OfType<System.Windows.Controls.ComboBoxItem>()
+            SpeedComboBox.SelectedItem = SpeedComboBox.Items.OfType<ComboBoxItem>()
                 .FirstOrDefault(x => x.Tag is double d && Math.Abs(d - _settingsService.DefaultPlaybackSpeed) < 0.001)
                 ?? SpeedComboBox.Items[3];
             VolumeSlider.Value = _settingsService.DefaultVolume;
-            QualityComboBox.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = "Auto", Tag = "default" });
+            QualityComboBox.Items.Add(new ComboBoxItem { Content = "Auto", Tag = "default" });
             QualityComboBox.SelectedIndex = 0;
         }
 
@@ -287,14 +288,14 @@ namespace SmartTube.Windows.Pages
             BackButton.Visibility = Visibility.Collapsed;
             VideoInfoPanel.Visibility = Visibility.Collapsed;
             PlayerBorder.MaxWidth = double.PositiveInfinity;
-            PlayerBorder.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
+            PlayerBorder.HorizontalAlignment = HorizontalAlignment.Stretch;
             PlayerBorder.CornerRadius = new CornerRadius(0);
 
             PlayerControls.MaxWidth = double.PositiveInfinity;
-            PlayerControls.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
+            PlayerControls.HorizontalAlignment = HorizontalAlignment.Stretch;
             PlayerControls.CornerRadius = new CornerRadius(0);
             ControlsGrid.Width = double.NaN;
-            ControlsGrid.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
+            ControlsGrid.HorizontalAlignment = HorizontalAlignment.Stretch;
             // Runs at Loaded priority so the layout above has been applied and ActualHeight values
             // are current before the player height is worked out.
             Dispatcher.BeginInvoke(new Action(() =>
@@ -315,14 +316,14 @@ namespace SmartTube.Windows.Pages
             BackButton.Visibility = Visibility.Visible;
             VideoInfoPanel.Visibility = Visibility.Visible;
             PlayerBorder.MaxWidth = 1100;
-            PlayerBorder.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            PlayerBorder.HorizontalAlignment = HorizontalAlignment.Left;
             PlayerBorder.CornerRadius = new CornerRadius(10);
             PlayerSurface.Height = 560;
             PlayerControls.MaxWidth = 1100;
-            PlayerControls.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            PlayerControls.HorizontalAlignment = HorizontalAlignment.Left;
             PlayerControls.CornerRadius = new CornerRadius(0, 0, 8, 8);
             ControlsGrid.Width = 1076;
-            ControlsGrid.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
+            ControlsGrid.HorizontalAlignment = HorizontalAlignment.Stretch;
             _controlsHideTimer.Stop();
             // Leaving fullscreen cancels auto-hide and shows the controls only if the player is
             // running.
@@ -537,14 +538,14 @@ namespace SmartTube.Windows.Pages
             ShowFeedback(willUnmute ? "🔊  Unmuted" : "🔇  Muted");
         }
 
-        private async void SpeedComboBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private async void SpeedComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (_updatingControls || !_playerStarted)
             {
                 return;
             }
 
-            if (SpeedComboBox.SelectedItem is System.Windows.Controls.ComboBoxItem item && item.Tag is double rate)
+            if (SpeedComboBox.SelectedItem is ComboBoxItem item && item.Tag is double rate)
             {
                 // InvariantCulture always writes a dot, so 1.5 becomes "rate(1.5)" and not
                 // "rate(1,5)" in locales that use a comma.
@@ -553,10 +554,10 @@ namespace SmartTube.Windows.Pages
             }
         }
 
-        private async void QualityComboBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private async void QualityComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (_updatingControls || !_playerStarted ||
-                QualityComboBox.SelectedItem is not System.Windows.Controls.ComboBoxItem item ||
+                QualityComboBox.SelectedItem is not ComboBoxItem item ||
                 item.Tag is not string quality)
             {
                 return;
@@ -645,7 +646,7 @@ namespace SmartTube.Windows.Pages
                     if (root.TryGetProperty("rate", out var rate))
                     {
                         double currentRate = rate.GetDouble();
-                        foreach (System.Windows.Controls.ComboBoxItem item in SpeedComboBox.Items.OfType<System.Windows.Controls.ComboBoxItem>())
+                        foreach (var item in SpeedComboBox.Items.OfType<ComboBoxItem>())
                         {
                             if (item.Tag is double itemRate && Math.Abs(itemRate - currentRate) < 0.001)
                             {
@@ -788,7 +789,7 @@ namespace SmartTube.Windows.Pages
 
             _updatingControls = true;
             VolumeSlider.Value = volume;
-            var item = SpeedComboBox.Items.OfType<System.Windows.Controls.ComboBoxItem>()
+            var item = SpeedComboBox.Items.OfType<ComboBoxItem>()
                 .FirstOrDefault(x => x.Tag is double d && Math.Abs(d - _settingsService.DefaultPlaybackSpeed) < 0.001);
             if (item != null) SpeedComboBox.SelectedItem = item;
             _updatingControls = false;
@@ -843,10 +844,10 @@ namespace SmartTube.Windows.Pages
                 .Distinct()
                 .ToList();
             QualityComboBox.Items.Clear();
-            QualityComboBox.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = "Auto", Tag = "default" });
+            QualityComboBox.Items.Add(new ComboBoxItem { Content = "Auto", Tag = "default" });
             foreach (string value in values)
             {
-                QualityComboBox.Items.Add(new System.Windows.Controls.ComboBoxItem
+                QualityComboBox.Items.Add(new ComboBoxItem
                 {
                     Content = QualityLabel(value),
                     Tag = value
@@ -854,9 +855,9 @@ namespace SmartTube.Windows.Pages
             }
 
             // Matches the current quality ignoring case; an unknown or null value selects Auto.
-            var selected = QualityComboBox.Items.OfType<System.Windows.Controls.ComboBoxItem>()
+            var selected = QualityComboBox.Items.OfType<ComboBoxItem>()
                 .FirstOrDefault(x => string.Equals(x.Tag as string, currentQuality, StringComparison.OrdinalIgnoreCase))
-                ?? QualityComboBox.Items.OfType<System.Windows.Controls.ComboBoxItem>().First();
+                ?? QualityComboBox.Items.OfType<ComboBoxItem>().First();
             QualityComboBox.SelectedItem = selected;
             // Only Auto available means the box is disabled.
             QualityComboBox.IsEnabled = values.Count > 0;
